@@ -27,9 +27,7 @@ namespace Torvano.CommonConfiguration
             // Defaults to the entry assembly's folder; when there is none, as under some test
             // hosts, the folder of this library is used.
             PathResolver = () => Path.GetDirectoryName((Assembly.GetEntryAssembly()??Assembly.GetExecutingAssembly()).Location);
-            // The manager captures the resolver now, so assigning PathResolver later does not
-            // change where files are searched.
-            _manager = new Manager(PathResolver);
+            _manager = new Manager(() => PathResolver());
             _manager.Load();
             // Forwards reload notifications; this handler is invoked on the timer's thread pool
             // thread.

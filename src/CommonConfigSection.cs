@@ -219,9 +219,8 @@ namespace Torvano.CommonConfiguration
         }
 
         /// <summary>
-        /// Accepts the capitalized or lower-case attribute but always reports the capitalized name,
-        /// so a caller indexing by the result misses a lower-case attribute; empty when neither
-        /// exists.
+        /// Reports the name of the key attribute found (Name, name, Id or id, in that order); empty
+        /// when none exists.
         /// </summary>
         public static string FindKeyAttribute(XmlNode node)
         {
@@ -234,7 +233,7 @@ namespace Torvano.CommonConfiguration
                 }
                 else if (node.Attributes["name"] != null)
                 {
-                    keyAttributeName = "Name";
+                    keyAttributeName = "name";
                 }
                 else if (node.Attributes["Id"] != null)
                 {
@@ -242,7 +241,7 @@ namespace Torvano.CommonConfiguration
                 }
                 else if (node.Attributes["id"] != null)
                 {
-                    keyAttributeName = "Id";
+                    keyAttributeName = "id";
                 }
             }
             return keyAttributeName;

@@ -129,12 +129,12 @@ namespace Torvano.CommonConfiguration
             // first folder holding the file.
             string sConfigFilePath = _startPath;
             var isRoot = false;
-            var configFileExists = File.Exists(sConfigFilePath + "\\" + fileNameToSearch);
+            var configFileExists = File.Exists(sConfigFilePath + Path.DirectorySeparatorChar + fileNameToSearch);
 
             while (!configFileExists && !isRoot)
             {
                 sConfigFilePath = LevelUp(sConfigFilePath, ref isRoot);
-                configFileExists = File.Exists(sConfigFilePath + "\\" + fileNameToSearch);
+                configFileExists = File.Exists(sConfigFilePath + Path.DirectorySeparatorChar + fileNameToSearch);
             }
 
             if (!configFileExists)
@@ -148,17 +148,17 @@ namespace Torvano.CommonConfiguration
                     throw new Exception(string.Format("Config file '{0}' not found !", fileNameToSearch));
                 }
             }
-            return sConfigFilePath + "\\" + fileNameToSearch;
+            return sConfigFilePath + Path.DirectorySeparatorChar + fileNameToSearch;
         }
 
         private string LevelUp(string path, ref bool isRoot)
         {
             // Drops the last path segment, e.g. "C:\App\Bin" becomes "C:\App"; when no separator
             // is left, "C:" becomes "C:\" and the search ends after that folder.
-            var pathResult = path.Substring(0, path.LastIndexOf('\\'));
-            if (pathResult.LastIndexOf('\\') == -1)
+            var pathResult = path.Substring(0, path.LastIndexOf(Path.DirectorySeparatorChar));
+            if (pathResult.LastIndexOf(Path.DirectorySeparatorChar) == -1)
             {
-                pathResult += "\\";
+                pathResult += Path.DirectorySeparatorChar;
                 isRoot = true;
             }
             else
