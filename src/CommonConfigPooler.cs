@@ -51,7 +51,9 @@ namespace Torvano.CommonConfiguration
             // The section must exist first, because the indexer throws for an unknown section.
             if (_manager.Contains(sectionName))
             {
-                var node = _manager[sectionName];
+                // Like GetConfigValue, a local section without the attribute does not hide the
+                // common one.
+                var node = _manager.GetNodeWithAttribute(sectionName, attributeName) ?? _manager[sectionName];
                 var section = new CommonConfigSection(node);
 
                 return section.Contains(attributeName);

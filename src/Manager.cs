@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Xml;
@@ -49,16 +50,18 @@ namespace Torvano.CommonConfiguration
                     // unchanged or older time is ignored.
                     if (m_LastFileDate < m_ConfigFileInfo.LastWriteTime)
                     {
-                        m_LastFileDate = m_ConfigFileInfo.LastWriteTime;
                         // Refresh runs before the event so handlers read the freshly loaded
                         // documents.
                         Refresh();
+                        // Recorded only once the reload succeeded, so a failed one is tried again.
+                        m_LastFileDate = m_ConfigFileInfo.LastWriteTime;
                         ConfigurationChanged();
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Trace.TraceError("CommonConfiguration Error, watching {0}: {1}", m_ConfigFileInfo.FullName, ex.Message);
             }
             finally
             {
@@ -75,16 +78,18 @@ namespace Torvano.CommonConfiguration
 
         public void Refresh()
         {
-            // Serializes reloads; lookups below read the document fields without this lock and see
-            // either the old or the new document.
+            // Serializes reloads; lookups below read the document fields without this lock. The
+            // files load into new documents that replace the fields only when both have loaded, so
+            // a lookup sees either the old or the new document, and a failed load keeps the old.
             lock (_configSync)
             {
                 ConfigValues = new Dictionary<string, Dictionary<string, string>>();
                 _startPath = m_PathResolver();
                 // XmlResolver is null so external entities and DTDs referenced by the settings
                 // files are not fetched.
-                _commonConfigXml = new XmlDocument { XmlResolver = null };
-                _localConfigXml = new XmlDocument { XmlResolver = null };
+                var commonConfigXml = new XmlDocument { XmlResolver = null };
+                var localConfigXml = new XmlDocument { XmlResolver = null };
+                var configFileInfo = m_ConfigFileInfo;
 
                 // Neither file is mandatory here; a missing file yields an empty path and leaves
                 // its document empty.
@@ -93,23 +98,26 @@ namespace Torvano.CommonConfiguration
 
                 if (!string.IsNullOrEmpty(sCommonConfigFullPath))
                 {
-                    _commonConfigXml.Load(sCommonConfigFullPath);
-                    m_ConfigFileInfo = new FileInfo(sCommonConfigFullPath);
+                    commonConfigXml.Load(sCommonConfigFullPath);
+                    configFileInfo = new FileInfo(sCommonConfigFullPath);
                 }
 
                 if (!string.IsNullOrEmpty(sLocalConfigFullPath))
                 {
-                    _localConfigXml.Load(sLocalConfigFullPath);
+                    localConfigXml.Load(sLocalConfigFullPath);
                     // When both files exist the local file is the one watched, so an edit that
                     // touches only the common file is not noticed.
-                    m_ConfigFileInfo = new FileInfo(sLocalConfigFullPath);
+                    configFileInfo = new FileInfo(sLocalConfigFullPath);
                 }
                 else if (!string.IsNullOrEmpty(sCommonConfigFullPath))
                 {
                     // With no local file the local document points at the common one, so lookups
                     // that try local first still find common values.
-                    _localConfigXml = _commonConfigXml;
+                    localConfigXml = commonConfigXml;
                 }
+                _commonConfigXml = commonConfigXml;
+                _localConfigXml = localConfigXml;
+                m_ConfigFileInfo = configFileInfo;
 
                 if (m_ConfigFileInfo != null)
                 {

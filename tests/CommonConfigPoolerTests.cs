@@ -1,8 +1,10 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml;
 using Torvano.CommonConfiguration;
 using Xunit;
@@ -65,13 +67,15 @@ namespace Torvano.CommonConfiguration.Tests
         [Fact]
         public void ContainsLooksInBothFilesAndAMissingAttributeIsAnError()
         {
-            Use("values", Config("<C b=\"1\"/>"), Config("<L b=\"2\"/>"));
+            Use("values", Config("<C b=\"1\"/><L c=\"3\"/>"), Config("<L b=\"2\"/>"));
 
             Assert.True(CommonConfigPooler.Contains("C"));
             Assert.True(CommonConfigPooler.Contains("L"));
             Assert.False(CommonConfigPooler.Contains("Z"));
             Assert.True(CommonConfigPooler.Contains("L", "b"));
             Assert.False(CommonConfigPooler.Contains("L", "x"));
+            // The common file's attribute counts where the local section lacks it, as in GetConfigValue.
+            Assert.True(CommonConfigPooler.Contains("L", "c"));
             Assert.False(CommonConfigPooler.Contains("Z", "b"));
             var error = Assert.Throws<Exception>(() => CommonConfigPooler.GetConfigValue("L", "x"));
             Assert.Contains("Could not find attribute x in section L", error.Message);
@@ -135,10 +139,22 @@ namespace Torvano.CommonConfiguration.Tests
         public void RefreshPicksUpAnEdit()
         {
             var path = Use("refresh", Config("<A b=\"1\"/>"));
-            File.WriteAllText(Path.Combine(path, CommonConfigPooler.CONFIG_NAME), Config("<A b=\"2\"/>"));
+            var file = Path.Combine(path, CommonConfigPooler.CONFIG_NAME);
+            // Lookups on another thread while reloads run find the section every time.
+            var reloads = Task.Run(() => { for (var i = 0; i < 500; i++) CommonConfigPooler.Refresh(); });
+            var missed = 0;
+            while (!reloads.IsCompleted)
+                if (!CommonConfigPooler.Contains("A")) missed++;
+            reloads.Wait();
+            Assert.Equal(0, missed);
+            File.WriteAllText(file, Config("<A b=\"2\"/>"));
 
             CommonConfigPooler.Refresh();
 
+            Assert.Equal("2", CommonConfigPooler.GetConfigValue("A", "b"));
+            // A malformed edit fails the reload and keeps the values loaded before it.
+            File.WriteAllText(file, "<GlobalConfig>");
+            Assert.Throws<XmlException>(() => CommonConfigPooler.Refresh());
             Assert.Equal("2", CommonConfigPooler.GetConfigValue("A", "b"));
         }
 
@@ -151,20 +167,47 @@ namespace Torvano.CommonConfiguration.Tests
             File.SetLastWriteTime(file, DateTime.Now.AddSeconds(-10));
             CommonConfigPooler.Refresh();
             using (var changed = new ManualResetEventSlim())
+            using (var errors = new ErrorListener())
             {
                 ConfigurationChangedHandler handler = () => changed.Set();
                 CommonConfigPooler.ConfigurationChanged += handler;
+                Trace.Listeners.Add(errors);
                 try
                 {
+                    // A half-written file fails the reload, is reported, and is read again on a
+                    // later tick once whole, though its write time has not moved.
+                    var written = DateTime.Now.AddSeconds(-5);
+                    File.WriteAllText(file, "<GlobalConfig>");
+                    File.SetLastWriteTime(file, written);
+                    Assert.True(errors.Reported.Wait(TimeSpan.FromSeconds(10)));
+                    Assert.Equal("1", CommonConfigPooler.GetConfigValue("A", "b"));
                     File.WriteAllText(file, Config("<A b=\"2\"/>"));
+                    File.SetLastWriteTime(file, written);
 
                     Assert.True(changed.Wait(TimeSpan.FromSeconds(10)));
                     Assert.Equal("2", CommonConfigPooler.GetConfigValue("A", "b"));
                 }
                 finally
                 {
+                    Trace.Listeners.Remove(errors);
                     CommonConfigPooler.ConfigurationChanged -= handler;
                 }
+            }
+        }
+
+        // Notes the error that the watch reports for a failed reload.
+        private sealed class ErrorListener : TraceListener
+        {
+            public readonly ManualResetEventSlim Reported = new ManualResetEventSlim();
+
+            public override void Write(string message)
+            {
+            }
+
+            public override void WriteLine(string message)
+            {
+                if (message.Contains(CommonConfigPooler.CONFIG_NAME))
+                    Reported.Set();
             }
         }
 
