@@ -51,10 +51,9 @@ namespace Torvano.CommonConfiguration
                     if (m_LastFileDate < m_ConfigFileInfo.LastWriteTime)
                     {
                         // Refresh runs before the event so handlers read the freshly loaded
-                        // documents.
+                        // documents. It records the file's time only once the reload succeeded,
+                        // so a failed one is tried again.
                         Refresh();
-                        // Recorded only once the reload succeeded, so a failed one is tried again.
-                        m_LastFileDate = m_ConfigFileInfo.LastWriteTime;
                         ConfigurationChanged();
                     }
                 }
