@@ -160,9 +160,8 @@ namespace Torvano.CommonConfiguration
             // missing-section error comes from the indexer.
             if (node == null)
                 throw new ArgumentException("configuration section doesn't exist");
-            var configSection = new CommonConfigSection(node);
 
-            return configSection;
+            return new CommonConfigSection(node);
         }
 
         /// <summary>
