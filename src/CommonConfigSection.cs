@@ -32,8 +32,6 @@ namespace Torvano.CommonConfiguration
 
         public bool Contains(string key)
         {
-            // Missing key and empty value both read as an empty string, so the typed getters
-            // return their default either way.
             if (_configSectionNode.Attributes == null)
             {
                 return false;
@@ -45,6 +43,8 @@ namespace Torvano.CommonConfiguration
 
         public string GetConfigValue(string key)
         {
+            // Missing key and empty value both read as an empty string, so the typed getters
+            // return their default either way.
             if (_configSectionNode.Attributes == null)
             {
                 return string.Empty;
@@ -65,8 +65,6 @@ namespace Torvano.CommonConfiguration
         public int GetInt32(string key, int def)
         {
             int number;
-            // TryParse uses the current culture, so a value such as "1.5" may parse differently
-            // depending on machine locale settings.
             if (int.TryParse(GetConfigValue(key), out number))
             {
                 return number;
@@ -83,6 +81,8 @@ namespace Torvano.CommonConfiguration
         public double GetDouble(string key, double def)
         {
             double number;
+            // TryParse uses the current culture, so a value such as "1.5" may parse differently
+            // depending on machine locale settings.
             if (double.TryParse(GetConfigValue(key), out number))
             {
                 return number;
