@@ -140,7 +140,7 @@ namespace Torvano.CommonConfiguration.Tests
         {
             var path = Use("refresh", Config("<A b=\"1\"/>"));
             var file = Path.Combine(path, CommonConfigPooler.CONFIG_NAME);
-            // Lookups on another thread while reloads run find the section every time.
+            // Lookups made while reloads run on another thread find the section every time.
             var reloads = Task.Run(() => { for (var i = 0; i < 500; i++) CommonConfigPooler.Refresh(); });
             var missed = 0;
             while (!reloads.IsCompleted)
